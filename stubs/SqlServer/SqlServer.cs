@@ -1,8 +1,7 @@
 // A stand-in for SQL Server, not SQL Server itself: a small TDS server that System.Data.SqlClient
-// logs in to and sends its stored procedure calls to. Each procedure is a row of the table
-// procedures(name, body) in an in-memory SQLite database built by a setup script, and SQLite runs
-// its body with the call's parameters. It speaks only PRELOGIN, LOGIN7 (no credential check) and
-// RPC with int, nvarchar and datetime parameters.
+// logs in to (PRELOGIN, LOGIN7, no credential check) and sends stored procedure calls to (RPC, with
+// int, nvarchar and datetime parameters). A procedure is a row of procedures(name, body) in an
+// in-memory SQLite database built by a setup script; SQLite runs its body with the call's parameters.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -33,9 +32,7 @@ namespace stubs {
         public static void start(string setupFile, int port) {
             database = new SqliteConnection("Data Source=:memory:");
             database.Open();
-            using (SqliteCommand setup = new SqliteCommand(File.ReadAllText(setupFile), database)) {
-                setup.ExecuteNonQuery();
-            }
+            new SqliteCommand(File.ReadAllText(setupFile), database).ExecuteNonQuery();
             TcpListener listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             new Thread(() => {
@@ -54,15 +51,14 @@ namespace stubs {
                         byte type;
                         byte[] request = readMessage(stream, out type);
                         BinaryWriter reply = new BinaryWriter(new MemoryStream());
-                        if (type == 0x12) {
+                        if (type == 0x12)
                             reply.Write((byte)0xFF); // PRELOGIN: no options
-                        } else if (type == 0x10) {
+                        else if (type == 0x10)
                             login(reply);
-                        } else if (type == 0x03) {
+                        else if (type == 0x03)
                             rpc(new BinaryReader(new MemoryStream(request)), reply);
-                        } else {
+                        else
                             continue;
-                        }
                         send(stream, ((MemoryStream)reply.BaseStream).ToArray());
                     }
                 } catch (IOException) {
@@ -98,12 +94,9 @@ namespace stubs {
         private static void login(BinaryWriter w) {
             w.Write(new byte[] { 0xE3, 0x08, 0x00, 0x07, 0x05 }); // ENVCHANGE: SQL collation
             w.Write(collation);
-            w.Write((byte)0x00);
-            string name = "stand-in";
-            w.Write((byte)0xAD); // LOGINACK, TDS 7.4
-            w.Write((ushort)(10 + 2 * name.Length));
-            w.Write(new byte[] { 0x01, 0x74, 0x00, 0x00, 0x04 });
-            writeName(w, name);
+            w.Write((byte)0);
+            w.Write(new byte[] { 0xAD, 26, 0, 0x01, 0x74, 0x00, 0x00, 0x04 }); // LOGINACK, 26 bytes, TDS 7.4
+            writeName(w, "stand-in");
             w.Write(new byte[] { 1, 0, 0, 0 });
             done(w, 0xFD, 0, 0, 0);
         }
@@ -129,9 +122,8 @@ namespace stubs {
                     using (SqliteDataReader reader = command.ExecuteReader()) {
                         columns = Enumerable.Range(0, reader.FieldCount).Select(reader.GetName).ToArray();
                         while (reader.Read()) {
-                            object[] row = new object[columns.Length];
-                            reader.GetValues(row);
-                            rows.Add(row);
+                            rows.Add(new object[columns.Length]);
+                            reader.GetValues(rows[rows.Count - 1]);
                         }
                         while (reader.NextResult()) {
                         }
@@ -149,25 +141,20 @@ namespace stubs {
                 w.Write((ushort)columns.Length);
                 for (int i = 0; i < columns.Length; i++) {
                     w.Write(0);
-                    w.Write((ushort)0x0001);
-                    if (integer[i]) {
-                        w.Write(new byte[] { 0x26, 4 });
-                    } else {
-                        w.Write(new byte[] { 0xE7, 0x40, 0x1F });
+                    w.Write((ushort)0x0001); // nullable
+                    w.Write(integer[i] ? new byte[] { 0x26, 4 } : new byte[] { 0xE7, 0x40, 0x1F });
+                    if (!integer[i])
                         w.Write(collation);
-                    }
                     writeName(w, columns[i]);
                 }
                 foreach (object[] row in rows) {
                     w.Write((byte)0xD1); // ROW
                     for (int i = 0; i < columns.Length; i++) {
-                        if (integer[i]) {
-                            if (row[i] is long number) {
-                                w.Write((byte)4);
-                                w.Write((int)number);
-                            } else {
-                                w.Write((byte)0);
-                            }
+                        if (row[i] is long number) {
+                            w.Write((byte)4);
+                            w.Write((int)number);
+                        } else if (integer[i]) {
+                            w.Write((byte)0);
                         } else if (row[i] is DBNull) {
                             w.Write((ushort)0xFFFF);
                         } else {
@@ -177,7 +164,7 @@ namespace stubs {
                         }
                     }
                 }
-                done(w, 0xFF, 0x10, 0xC1, rows.Count);
+                done(w, 0xFF, 0x10, 0xC1, rows.Count); // DONEINPROC counting the rows of a SELECT
             }
             done(w, 0xFE, (ushort)(affected >= 0 ? 0x10 : 0), 0, Math.Max(affected, 0));
         }
@@ -199,19 +186,15 @@ namespace stubs {
         }
 
         private static void error(BinaryWriter w, string message, string procedure) {
-            BinaryWriter token = new BinaryWriter(new MemoryStream());
-            token.Write(50000);
-            token.Write((byte)1);
-            token.Write((byte)16);
-            token.Write((ushort)message.Length);
-            token.Write(Encoding.Unicode.GetBytes(message));
-            writeName(token, "stand-in");
-            writeName(token, procedure);
-            token.Write(1);
-            byte[] bytes = ((MemoryStream)token.BaseStream).ToArray();
             w.Write((byte)0xAA);
-            w.Write((ushort)bytes.Length);
-            w.Write(bytes);
+            w.Write((ushort)(30 + 2 * (message.Length + procedure.Length)));
+            w.Write(50000);
+            w.Write(new byte[] { 1, 16 }); // state, class
+            w.Write((ushort)message.Length);
+            w.Write(Encoding.Unicode.GetBytes(message));
+            writeName(w, "stand-in");
+            writeName(w, procedure);
+            w.Write(1);
         }
 
         private static void writeName(BinaryWriter w, string name) {
