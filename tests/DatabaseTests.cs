@@ -66,7 +66,7 @@ namespace tests {
             add(db, "@id", id);
             Assert.Equal(start, db.runScalar("getClassStart", true, TypeCode.DateTime));
             Assert.Equal(-1, db.runScalar("countClasses", false, TypeCode.Boolean));
-            Assert.Equal(-1, db.runScalar("noSuchProcedure", false, TypeCode.Int32));
+            Assert.Throws<SqlException>(() => db.runScalar("noSuchProcedure", false, TypeCode.Int32));
             Assert.Throws<Exception>(() => db.runScalar("getClassName", true, TypeCode.String));
         }
 
@@ -103,19 +103,19 @@ namespace tests {
             add(db, "@hours", 45);
             Assert.Equal(0, db.runUpdate("setClassHours"));
             add(db, "@name", name);
-            Assert.Equal(0, db.runUpdate("setClassHours"));
+            Assert.Throws<SqlException>(() => db.runUpdate("setClassHours"));
             Assert.Throws<Exception>(() => db.runUpdate("setClassHours"));
         }
 
         [Fact]
-        public void runDeleteCountsRowsOrGivesZero() {
+        public void runDeleteCountsRowsOrThrows() {
             Database db = new Database();
             string name = addClass(db);
             add(db, "@name", name);
             Assert.Equal(1, db.runDelete("deleteClass"));
             Assert.Null(findClass(db, name));
             add(db, "@name", name);
-            Assert.Equal(0, db.runDelete("noSuchProcedure"));
+            Assert.Throws<SqlException>(() => db.runDelete("noSuchProcedure"));
             Assert.Throws<Exception>(() => db.runDelete("deleteClass"));
         }
 

@@ -67,7 +67,7 @@ namespace recherchedb {
                     connection.Open();
 
                     // Only Int32, String and DateTime are converted. Any other TypeCode gives -1,
-                    // as does any exception, so -1 cannot be told apart from a real result of -1.
+                    // so -1 cannot be told apart from a real result of -1. Failures are rethrown.
                     if (returnType == TypeCode.Int32)
                         return (int)myCommand.ExecuteScalar();
                     else if (returnType == TypeCode.String)
@@ -78,7 +78,7 @@ namespace recherchedb {
                         return -1;
 
                 } catch {
-                    return -1;
+                    throw;
                 } finally {
                     connection.Close();
                     // Runs whether the command succeeded or failed, so queued parameters never
@@ -161,8 +161,7 @@ namespace recherchedb {
         }
 
         /// <summary>
-        /// Same as runInsert, but a failure returns 0, the same value as an update that matched no
-        /// rows.
+        /// Same as runInsert, but a failure is rethrown.
         /// </summary>
         public int runUpdate(string commandName) {
             if (getParamCount() > 0) {
@@ -178,9 +177,9 @@ namespace recherchedb {
                     int affectedRows = myCommand.ExecuteNonQuery();
                     return affectedRows;
                 } catch (SqlException) {
-                    return 0;
+                    throw;
                 } catch (Exception) {
-                    return 0;
+                    throw;
                 } finally {
                     connection.Close();
                     cleanUp(); // clean up afterwards in case we have any other queries to run in the future
@@ -191,7 +190,7 @@ namespace recherchedb {
         }
 
         /// <summary>
-        /// Same as runUpdate: a failure returns 0.
+        /// Same as runUpdate.
         /// </summary>
         public int runDelete(string commandName) {
             if (getParamCount() > 0) {
@@ -214,9 +213,9 @@ namespace recherchedb {
                     int affectedRows = myCommand.ExecuteNonQuery();
                     return affectedRows;
                 } catch (SqlException) {
-                    return 0;
+                    throw;
                 } catch (Exception) {
-                    return 0;
+                    throw;
                 } finally {
                     connection.Close();
                     cleanUp(); // clean up afterwards in case we have any other queries to run in the future
