@@ -71,14 +71,14 @@ namespace tests {
         }
 
         [Fact]
-        public void runSelectFillsResultsTableOrGivesNull() {
+        public void runSelectFillsResultsTableOrThrows() {
             Database db = new Database();
             string first = addClass(db), second = addClass(db);
             DataTable table = db.runSelect("listClasses", false);
             Assert.Same(table, db.resultsTable);
             Assert.Equal(table.Rows.Count, db.getResultTableSize());
             Assert.Equal(2, table.Select("name IN ('" + first + "', '" + second + "') AND hours = 20").Length);
-            Assert.Null(db.runSelect("noSuchProcedure", false));
+            Assert.Throws<SqlException>(() => db.runSelect("noSuchProcedure", false));
         }
 
         [Fact]
@@ -86,7 +86,7 @@ namespace tests {
             Database db = new Database();
             Assert.Equal(20, findClass(db, addClass(db))["hours"]);
             add(db, "@name", "no hours nor start date");
-            Assert.Equal(-1, db.runInsert("addClass"));
+            Assert.Throws<SqlException>(() => db.runInsert("addClass"));
             Exception e = Assert.Throws<Exception>(() => db.runInsert("addClass"));
             Assert.Equal("Query is missing required parameters!", e.Message);
         }
@@ -125,7 +125,7 @@ namespace tests {
             addClass(db);
             Assert.Equal(0, db.getParamCount());
             add(db, "@id", 1);
-            Assert.Null(db.runSelect("noSuchProcedure", true));
+            Assert.Throws<SqlException>(() => db.runSelect("noSuchProcedure", true));
             Assert.Equal(0, db.getParamCount());
             Assert.Equal(ConnectionState.Closed, db.getConnectionState());
             Assert.False(db.isConnected());

@@ -91,8 +91,8 @@ namespace recherchedb {
         }
 
         /// <summary>
-        /// Fills a new DataTable and also stores it in resultsTable. Any failure returns null,
-        /// while resultsTable may already hold the new, partly filled table.
+        /// Fills a new DataTable and also stores it in resultsTable. Any failure is rethrown and
+        /// leaves resultsTable null.
         /// </summary>
         public DataTable runSelect(string commandName, bool hasParameters) {
             if ((hasParameters && queryParameters.Count > 0) || hasParameters == false) {
@@ -117,9 +117,11 @@ namespace recherchedb {
                     daClasHours.Fill(resultsTable);
                     return resultsTable;
                 } catch (SqlException) {
-                    return null;
+                    resultsTable = null;
+                    throw;
                 } catch (Exception) {
-                    return null;
+                    resultsTable = null;
+                    throw;
                 } finally {
                     connection.Close();
                     cleanUp(); // clean up afterwards in case we have any other queries to run in the future
@@ -129,7 +131,7 @@ namespace recherchedb {
         }
 
         /// <summary>
-        /// Requires at least one queued parameter. Returns the affected row count, or -1 on any
+        /// Requires at least one queued parameter. Returns the affected row count and rethrows any
         /// failure.
         /// </summary>
         public int runInsert(string commandName) {
@@ -148,9 +150,9 @@ namespace recherchedb {
                     int affectedRows = myCommand.ExecuteNonQuery();
                     return affectedRows;
                 } catch (SqlException) {
-                    return -1;
+                    throw;
                 } catch (Exception) {
-                    return -1;
+                    throw;
                 } finally {
                     connection.Close();
                     cleanUp(); // clean up afterwards in case we have any other queries to run in the future
@@ -161,7 +163,7 @@ namespace recherchedb {
         }
 
         /// <summary>
-        /// Same as runInsert, but a failure is rethrown.
+        /// Same as runInsert.
         /// </summary>
         public int runUpdate(string commandName) {
             if (getParamCount() > 0) {
