@@ -110,11 +110,11 @@ namespace recherchedb {
                 }
 
                 try {
-                    SqlDataAdapter daClasHours = new SqlDataAdapter();
-                    daClasHours.SelectCommand = myCommand;
+                    SqlDataAdapter dataAdapter = new SqlDataAdapter();
+                    dataAdapter.SelectCommand = myCommand;
                     resultsTable = new DataTable();
                     connection.Open();
-                    daClasHours.Fill(resultsTable);
+                    dataAdapter.Fill(resultsTable);
                     return resultsTable;
                 } catch (SqlException) {
                     resultsTable = null;
