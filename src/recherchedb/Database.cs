@@ -226,7 +226,7 @@ namespace recherchedb {
                 throw new Exception("Query is missing required parameters!");
         }
 
-        public System.Data.ConnectionState getConnectionState() {
+        public ConnectionState getConnectionState() {
             return connection.State;
         }
 
